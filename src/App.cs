@@ -52,7 +52,7 @@ namespace DalneNia
             notify = new CheckBox { Text = "🔔 新しい機器を知らせる", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
             auto = new CheckBox { Text = "Windows の起動時に始める", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
             tray = new NotifyIcon { Text = "ネコLANみはり" };
-            // Ten minutes, the same as PATROL_MIN. Done and Power reset it from that constant.
+            // Ten minutes, the same as PATROL_MIN. Done resets it from that constant after every scan.
             timer = new System.Windows.Forms.Timer { Interval = 10 * 60 * 1000 };
 
             this.toTray = toTray;
@@ -166,9 +166,9 @@ namespace DalneNia
         void Power(object s, Microsoft.Win32.PowerModeChangedEventArgs e)
         {
             if (e.Mode != Microsoft.Win32.PowerModes.Resume || !patrol.Checked) return;
-            // Resume first fires one tick after 60 seconds. Interval is set back to the patrol
-            // length while the timer runs, so every later tick keeps the ten-minute spacing.
-            BeginInvoke(new Action(() => { timer.Stop(); timer.Interval = 60 * 1000; timer.Start(); timer.Interval = PATROL_MIN * 60 * 1000; }));
+            // Resume first fires one tick after 60 seconds. The scan that tick starts ends in Done,
+            // which sets the interval back to the patrol length.
+            BeginInvoke(new Action(() => { timer.Stop(); timer.Interval = 60 * 1000; timer.Start(); }));
         }
 
         ContextMenuStrip Menu()
