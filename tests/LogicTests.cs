@@ -58,6 +58,13 @@ namespace DalneNia
         }
 
         [Fact]
+        public void AgoTexts()
+        {
+            Assert.Equal(new[] { "いま", "5分前", "2時間前", "3日前" },
+                new[] { 0.5, 5, 150, 3 * 1440 + 5 }.Select(m => Logic.Ago(T0, T0.AddMinutes(m))));
+        }
+
+        [Fact]
         public void KindAndOrder()
         {
             Func<string, string, Device> d = (host, mac) => new Device { Host = host, Mac = mac };
