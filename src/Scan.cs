@@ -54,12 +54,12 @@ namespace DalneNia
 
         static Found One(string ip, Net n)
         {
-            var mac = new byte[6]; uint len = 6;
-            if (SendARP(BitConverter.ToUInt32(IPAddress.Parse(ip).GetAddressBytes(), 0), 0, mac, ref len) != 0) return null;
+            var a = IPAddress.Parse(ip); var mac = new byte[6]; uint len = 6;
+            if (SendARP(BitConverter.ToUInt32(a.GetAddressBytes(), 0), 0, mac, ref len) != 0) return null;
             var f = new Found { Ip = ip, Mac = string.Join(":", mac.Select(b => b.ToString("X2"))), IsSelf = ip == n.Ip, IsRouter = ip == n.Gateway };
             try { using (var p = new Ping()) { var r = p.Send(ip, 1000); if (r.Status == IPStatus.Success) f.Rtt = (int)r.RoundtripTime; } }
             catch (Exception) { }
-            try { var h = Dns.GetHostEntry(IPAddress.Parse(ip)).HostName; if (h != ip) f.Host = h.Split('.')[0]; }
+            try { var h = Dns.GetHostEntry(a).HostName; if (h != ip) f.Host = h.Split('.')[0]; }
             catch (Exception) { }
             return f;
         }
