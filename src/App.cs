@@ -245,12 +245,13 @@ namespace DalneNia
             var gw = router != null ? router.Mac.Replace(":", "") : n.Gateway.Replace(".", "-");
             var f = Path.Combine(Dir, "devices_" + gw + ".tsv");
             // A different file means a different network. The in-memory list is swapped for that
-            // network's saved list, or for an empty one if the file is missing or unreadable.
+            // network's saved list, or for an empty one if the file is missing. A file that cannot
+            // be read is left as it is, with the list, and the next scan tries it again.
             if (f != bookFile)   // ネットワークが違う（別の所で使った）
             {
-                bookFile = f;
                 try { book = File.Exists(f) ? Logic.Load(File.ReadAllText(f, Encoding.UTF8)) : new List<Device>(); }
-                catch (Exception) { book = new List<Device>(); }
+                catch (Exception ex) { sub.Text = "⚠ 機器の一覧を読めませんでした（" + ex.Message + "）"; return; }
+                bookFile = f;
             }
             net = n;
             var now = DateTime.Now;

@@ -50,10 +50,18 @@ namespace DalneNia
             File.WriteAllText(file, Logic.Save(Hosts.Select(h => h.Split(' ')[1]).Where(m => m != Phone).Concat(new[] { Away })
                 .Select(m => new Device { Mac = m, First = old, Last = old }).ToList()));
 
-            var a = new App(false);
-            a.Show();
-            var end = DateTime.Now.AddSeconds(30);
-            while ((a.net == null || a.Busy) && DateTime.Now < end) Application.DoEvents();
+            App a = null;
+            Action wait = () => { var end = DateTime.Now.AddSeconds(30); while (!a.Busy && DateTime.Now < end) Application.DoEvents(); while (a.Busy && DateTime.Now < end) Application.DoEvents(); };
+            // 使用中で読めない帳面は、空の一覧で上書きしない
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                a = new App(false);
+                a.Show();
+                wait();
+                Assert.StartsWith("⚠", a.sub.Text);
+            }
+            a.StartScan(false);
+            wait();
             Assert.NotNull(a.net);
             Assert.Equal(7, a.lv.Items.Count);
             Assert.True(a.book.Single(d => d.Mac == Phone).IsNew);
