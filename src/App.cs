@@ -134,7 +134,7 @@ namespace DalneNia
             // Minimizing hides the window from the taskbar and leaves only the tray icon to bring
             // it back.
             Resize += (o, e) => { if (WindowState == FormWindowState.Minimized) { Hide(); tray.Visible = true; Trim(); } };
-            // §56: スリープから戻ったら、見回りを早める
+            // スリープから戻ったら、見回りを早める
             SystemEvents.PowerModeChanged += Power;
             Shown += (o, e) =>
             {
@@ -162,7 +162,7 @@ namespace DalneNia
         }
         void ShowMain() { Show(); WindowState = FormWindowState.Normal; Activate(); tray.Visible = false; }
 
-        /// <summary>スリープから戻ったら、次の見回りを60秒後に（§56）。</summary>
+        /// <summary>スリープから戻ったら、次の見回りを60秒後に。</summary>
         void Power(object s, Microsoft.Win32.PowerModeChangedEventArgs e)
         {
             if (e.Mode != Microsoft.Win32.PowerModes.Resume || !patrol.Checked) return;
@@ -282,13 +282,13 @@ namespace DalneNia
             sub.Text = learning
                 ? "最初の30分は、いつもの機器を覚えています（眠っているスマホも拾うため）。知らない機器がないか確かめて、ダブルクリックで名前を付けてください"
                 : now.ToString("H:mm") + " に調べました（" + (ms / 1000.0).ToString("0.0") + "秒）" + (joined.Count > 0 ? "・新しい機器 " + joined.Count + " 台" : "・新しい機器はありません") + (patrol.Checked ? "・次は " + now.AddMinutes(PATROL_MIN).ToString("H:mm") : "");
-            Trim();   // §55: 調べ終わったら解放し、常駐分を戻す
+            Trim();   // 調べ終わったら解放し、常駐分を戻す
         }
 
         const int PATROL_MIN = 10;
         const string RUN = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-        /// <summary>使っていないメモリを返し、作業セットを戻す（§55）。</summary>
+        /// <summary>使っていないメモリを返し、作業セットを戻す。</summary>
         internal static void Trim()
         {
             // The two -1 sizes ask Windows to take the working set back. Any failure is ignored
@@ -364,7 +364,7 @@ namespace DalneNia
         [STAThread]
         static int Main(string[] args)
         {
-            // §56: 最初に DPI の扱いを決める
+            // 最初に DPI の扱いを決める
             try { SetProcessDpiAwarenessContext((IntPtr)(-4)); } catch (Exception) { } // PerMonitorV2
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
