@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Threading;
 
 namespace DalneNia {
-    // App.exe --test: 背景で動かして結果を調べる
+    // App.exe --selftest: 背景で動かして結果を調べる
     //
     // 目的は3つ
     // - 窓がすぐ出ていること
@@ -27,7 +27,7 @@ namespace DalneNia {
             new Predicate<Device>(delegate(Device d) {
                 return d.IsRouter;
             });
-        private static readonly Predicate<Device> OnceSeen =
+        private static readonly Predicate<Device> HostKnown =
             new Predicate<Device>(delegate(Device d) {
                 return d.Host != "";
             });
@@ -35,7 +35,7 @@ namespace DalneNia {
             new Predicate<Device>(delegate(Device d) {
                 return Logic.Kind(d) != "";
             });
-        private static readonly Predicate<Device> Was =
+        private static readonly Predicate<Device> IsNew =
             new Predicate<Device>(delegate(Device d) {
                 return d.IsNew;
             });
@@ -90,14 +90,14 @@ namespace DalneNia {
             test(c >= 2, "見つかった機器 " + c + " 台（このパソコンとルーターを含む）");
             test(a.book.Exists(IsSelf) && a.book.Exists(IsRouter),
                 "このパソコンとルーターが分かる");
-            Console.WriteLine("名前が分かった " + a.book.FindAll(OnceSeen).Count + " 台" +
+            Console.WriteLine("名前が分かった " + a.book.FindAll(HostKnown).Count + " 台" +
                 "・種類が分かった " + a.book.FindAll(KindKnown).Count + " 台");
             // A second scan over the same book checks that devices already known are not flagged
             // IsNew again.
             a.StartScan(true);
             Thread.Sleep(50);
             test(done(), "2回目が終わった（" + a.ScanMs + " ms）");
-            test(!a.book.Exists(Was), "2回目で新しい機器扱いにならない");
+            test(!a.book.Exists(IsNew), "2回目で新しい機器扱いにならない");
             Process me = Process.GetCurrentProcess();
             me.Refresh();
             Console.WriteLine("調べた直後のメモリ " +
