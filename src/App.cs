@@ -52,8 +52,7 @@ namespace DalneNia
             notify = new CheckBox { Text = "🔔 新しい機器を知らせる", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
             auto = new CheckBox { Text = "Windows の起動時に始める", AutoSize = true, Margin = new Padding(10, 6, 0, 0) };
             tray = new NotifyIcon { Text = "ネコLANみはり" };
-            // Ten minutes, the same as PATROL_MIN. Done resets it from that constant after every scan.
-            timer = new System.Windows.Forms.Timer { Interval = 10 * 60 * 1000 };
+            timer = new System.Windows.Forms.Timer { Interval = PATROL_MIN * 60 * 1000 };
 
             this.toTray = toTray;
             Text = "ネコLANみはり";
