@@ -277,7 +277,6 @@ namespace DalneNia
             // are asleep and missed once get more chances to be recorded as usual devices.
             timer.Interval = (learning ? 3 : PATROL_MIN) * 60 * 1000;   // 最初の30分は3分ごとに覚える
 
-            int here = book.Count(d => d.IsHere);
             sub.Text = learning
                 ? "最初の30分は、いつもの機器を覚えています（眠っているスマホも拾うため）。知らない機器がないか確かめて、ダブルクリックで名前を付けてください"
                 : now.ToString("H:mm") + " に調べました（" + (ms / 1000.0).ToString("0.0") + "秒）" + (joined.Count > 0 ? "・新しい機器 " + joined.Count + " 台" : "・新しい機器はありません") + (patrol.Checked ? "・次は " + now.AddMinutes(PATROL_MIN).ToString("H:mm") : "");
