@@ -162,9 +162,9 @@ namespace DalneNia
         void ShowMain() { Show(); WindowState = FormWindowState.Normal; Activate(); tray.Visible = false; }
 
         /// <summary>スリープから戻ったら、次の見回りを60秒後に。</summary>
-        void Power(object s, Microsoft.Win32.PowerModeChangedEventArgs e)
+        void Power(object s, PowerModeChangedEventArgs e)
         {
-            if (e.Mode != Microsoft.Win32.PowerModes.Resume || !patrol.Checked) return;
+            if (e.Mode != PowerModes.Resume || !patrol.Checked) return;
             // Resume first fires one tick after 60 seconds. The scan that tick starts ends in Done,
             // which sets the interval back to the patrol length.
             BeginInvoke(new Action(() => { timer.Stop(); timer.Interval = 60 * 1000; timer.Start(); }));
