@@ -77,7 +77,7 @@ namespace DalneNia
                 Text = "自分が管理するネットワーク（自宅・自分の事務所）だけで使ってください。調べるのは、同じネットワークの住所に ARP と ping を1回ずつ送ることだけです。\n黄色は新しく来た機器、灰色はいま見えない機器。右クリックで「ブラウザで開く」「一覧から消す」など。" };
 
             Controls.Add(lv); Controls.Add(note); Controls.Add(top); Controls.Add(sub); Controls.Add(head);
-            lv.ContextMenuStrip = Menu();
+            lv.ContextMenuStrip = ListMenu();
             lv.DoubleClick += (o, e) => { if (lv.SelectedItems.Count > 0) lv.SelectedItems[0].BeginEdit(); };
             lv.KeyDown += (o, e) =>
             {
@@ -170,7 +170,7 @@ namespace DalneNia
             BeginInvoke(new Action(() => { timer.Stop(); timer.Interval = 60 * 1000; timer.Start(); }));
         }
 
-        ContextMenuStrip Menu()
+        ContextMenuStrip ListMenu()
         {
             return new ContextMenuStrip
             {
